@@ -79,6 +79,41 @@ namespace SELVANO.SELVANOSuite.CalleZa.SELVANOWebService {
         [System.Runtime.Serialization.EnumMemberAttribute()]
         Error = 1,
     }
+    
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.ServiceModel.ServiceContractAttribute(ConfigurationName="SELVANOWebService.IService")]
+    public interface IService {
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/IService/Authenticate", ReplyAction="http://tempuri.org/IService/AuthenticateResponse")]
+        string Authenticate(string username, string password);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/IService/QueryObjects", ReplyAction="http://tempuri.org/IService/QueryObjectsResponse")]
+        string QueryObjects(string sessionId, string query, string criteria, string sortBy, string attributes, string options);
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/IService/LogOff", ReplyAction="http://tempuri.org/IService/LogOffResponse")]
+        void LogOff(string sessionId);
+    }
+    
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    public partial class ServiceClient : System.ServiceModel.ClientBase<SELVANO.SELVANOSuite.CalleZa.SELVANOWebService.IService>, SELVANO.SELVANOSuite.CalleZa.SELVANOWebService.IService {
+        
+        public ServiceClient(string endpointConfigurationName, string remoteAddress) : 
+                base(endpointConfigurationName, remoteAddress) {
+        }
+        
+        public string Authenticate(string username, string password) {
+            return base.Channel.Authenticate(username, password);
+        }
+        
+        public string QueryObjects(string sessionId, string query, string criteria, string sortBy, string attributes, string options) {
+            return base.Channel.QueryObjects(sessionId, query, criteria, sortBy, attributes, options);
+        }
+        
+        public void LogOff(string sessionId) {
+            base.Channel.LogOff(sessionId);
+        }
+    }
 }
 
 #pragma warning restore 1591
