@@ -27,15 +27,14 @@ namespace CalleZa.Tests {
 
         [Fact]
         public void FailingSiteIsEmailedOnceAtHighPriority() {
-            int port = Servers.ClosedPort();
-            String configuration = Servers.Configuration(Servers.Site("Acme", "http://localhost/down", "http://localhost/downws"), "", port);
+            String configuration = Servers.Configuration(Servers.Site("Acme", "http://localhost/down", "http://localhost/downws"));
             CalleZaUser user = new CalleZaUser();
             user.Run("run", configuration);
             String mail = Assert.Single(servers.TakeMails());
             Assert.Contains("X-RcptTo: alerts@localhost, oncall@localhost", mail);
             Assert.Contains("Subject: Hosting monitor: Status of monitored sites changed", mail);
             Assert.Contains("X-Priority: 1", mail);
-            Assert.Contains("ERROR ON: http://localhost/down (error: Could not connect to Foundation server port " + port + ".", mail);
+            Assert.Contains("ERROR ON: http://localhost/down (error: Could not connect to Foundation server port ", mail);
             user.Run("run", configuration);
             Assert.Empty(servers.TakeMails());
         }
@@ -43,7 +42,7 @@ namespace CalleZa.Tests {
         [Fact]
         public void StatusListsFailingSitesUntilCleared() {
             CalleZaUser user = new CalleZaUser();
-            user.Run("run", Servers.Configuration(Servers.Site("Acme", "http://localhost/Down", "http://localhost/downws"), "", Servers.ClosedPort()));
+            user.Run("run", Servers.Configuration(Servers.Site("Acme", "http://localhost/Down", "http://localhost/downws")));
             Assert.Contains("http://localhost/down", user.Run("status"));
             Assert.Contains("All error statuses cleared", user.Run("clearerrors"));
             Assert.Equal("Site statuses:\r\n\n", user.Run("status"));

@@ -17,9 +17,17 @@ namespace CalleZa.Tests {
         public static readonly String Here = AppDomain.CurrentDomain.BaseDirectory;
         private readonly String maildir = Path.Combine(TempFolder(), "mail");
         private readonly List<Process> processes = new List<Process>();
+        public readonly int[] StandInPorts = { ClosedPort(), ClosedPort(), ClosedPort() };
 
         public Servers() {
             Start("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:25 -c aiosmtpd.handlers.Mailbox " + maildir, 25);
+            Start("mono", "\"" + Path.Combine(Here, "SelvanoServer.exe") + "\" http://localhost/portal http://localhost/selvanows " + String.Join(" ", StandInPorts), StandInPorts[2]);
+        }
+
+        /// <summary>A site on the SELVANO stand-in, with its server ports.</summary>
+        public String StandInSite(String customer, String portalUrl, String webServiceUrl, String values = "") {
+            return Site(customer, portalUrl, webServiceUrl, "<foundationserverport>" + StandInPorts[0] + "</foundationserverport><metricsport>"
+                + StandInPorts[1] + "</metricsport><bizarchitectureport>" + StandInPorts[2] + "</bizarchitectureport>" + values);
         }
 
         public void Start(String file, String arguments, int port) {
@@ -59,13 +67,13 @@ namespace CalleZa.Tests {
         }
 
         /// <summary>A configuration file with shared values at the root and the given sites.</summary>
-        public static String Configuration(String sites, String connectionString = "", int foundationServerPort = 0) {
+        public static String Configuration(String sites, String connectionString = "") {
             String file = Path.Combine(TempFolder(), "configuration.xml");
             File.WriteAllText(file, "<qprportalmonitorconfiguration><smtpserver>127.0.0.1</smtpserver>"
                 + "<fromemailaddress>calleza@localhost</fromemailaddress><alertemailaddresses>"
                 + "<email>alerts@localhost</email><email>oncall@localhost</email></alertemailaddresses>"
                 + "<connectionstring>" + connectionString + "</connectionstring><sqlprocedure>LogSiteTest</sqlprocedure>"
-                + "<qprproductversion>2026.1</qprproductversion><foundationserverport>" + foundationServerPort + "</foundationserverport>"
+                + "<qprproductversion>2026.1</qprproductversion><foundationserverport>" + ClosedPort() + "</foundationserverport>"
                 + "<metricsport>" + ClosedPort() + "</metricsport><bizarchitectureport>" + ClosedPort() + "</bizarchitectureport>"
                 + "<retrycount>1</retrycount><qprportalrequesttimeout>5000</qprportalrequesttimeout>"
                 + "<qprwebservicerequesttimeout>5000</qprwebservicerequesttimeout><metricsdisabled>false</metricsdisabled>"
