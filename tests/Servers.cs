@@ -18,10 +18,15 @@ namespace CalleZa.Tests {
         private readonly String maildir = Path.Combine(TempFolder(), "mail");
         private readonly List<Process> processes = new List<Process>();
         public readonly int[] StandInPorts = { ClosedPort(), ClosedPort(), ClosedPort() };
+        public readonly String RowsFile = Path.Combine(TempFolder(), "rows.txt");
+        public readonly String ConnectionString;
 
         public Servers() {
             Start("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:25 -c aiosmtpd.handlers.Mailbox " + maildir, 25);
             Start("mono", "\"" + Path.Combine(Here, "SelvanoServer.exe") + "\" http://localhost/portal http://localhost/selvanows " + String.Join(" ", StandInPorts), StandInPorts[2]);
+            int sqlPort = ClosedPort();
+            Start("mono", "\"" + Path.Combine(Here, "TdsServer.exe") + "\" " + sqlPort + " \"" + RowsFile + "\"", sqlPort);
+            ConnectionString = "Data Source=127.0.0.1," + sqlPort + ";User ID=calleza;Password=calleza";
         }
 
         /// <summary>A site on the SELVANO stand-in, with its server ports.</summary>
