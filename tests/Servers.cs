@@ -10,8 +10,8 @@ using Xunit;
 
 namespace CalleZa.Tests {
     /// <summary>
-    /// Starts the servers that CalleZa.exe talks to, once for all tests, and runs CalleZa.exe as a
-    /// user does, each instance with its own stored statuses.
+    /// Starts the servers that CalleZa.exe talks to, once for all tests, and writes its
+    /// configuration files.
     /// </summary>
     public class Servers : IDisposable {
         public static readonly String Here = AppDomain.CurrentDomain.BaseDirectory;
@@ -30,9 +30,9 @@ namespace CalleZa.Tests {
         }
 
         /// <summary>A site on the SELVANO stand-in, with its server ports.</summary>
-        public String StandInSite(String customer, String portalUrl, String webServiceUrl, String values = "") {
+        public String StandInSite(String customer, String portalUrl, String webServiceUrl) {
             return Site(customer, portalUrl, webServiceUrl, "<foundationserverport>" + StandInPorts[0] + "</foundationserverport><metricsport>"
-                + StandInPorts[1] + "</metricsport><bizarchitectureport>" + StandInPorts[2] + "</bizarchitectureport>" + values);
+                + StandInPorts[1] + "</metricsport><bizarchitectureport>" + StandInPorts[2] + "</bizarchitectureport>");
         }
 
         public void Start(String file, String arguments, int port) {
