@@ -19,6 +19,8 @@ namespace TdsServer {
         // Latin1_General_CI_AS: LCID 0x0409 with its comparison flags, sort id 0 (code page 1252).
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x00 };
 
+        private static readonly Object rowsLock = new Object();
+
         public static void Main(String[] args) {
             TcpListener listener = new TcpListener(IPAddress.Loopback, Int32.Parse(args[0]));
             listener.Start();
@@ -58,7 +60,7 @@ namespace TdsServer {
                     }
                     else if (type == 0x03) {
                         String row = ExecuteRpc(new BinaryReader(new MemoryStream(message), Encoding.Unicode), tdsVersion);
-                        lock (Collation) { File.AppendAllText(rowsFile, row + "\n"); }
+                        lock (rowsLock) { File.AppendAllText(rowsFile, row + "\n"); }
                         tokens.Write((byte)0x79);
                         tokens.Write(0);
                         Done(tokens, 0xFE, 1, tdsVersion);
