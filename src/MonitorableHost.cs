@@ -53,8 +53,8 @@ namespace SELVANO.SELVANOSuite.CalleZa {
             // The status starts as up, and runTests overwrites it with each step's result.
             currentRunStatus = true;
             this.portalUrl = portalUrl;
-            // The hostname is the URL without its scheme and path. It is used for TCP probes and
-            // as the HTTP Host header. Any port written in the URL stays in it.
+            // The hostname is the URL without its scheme and path. It is sent as the HTTP Host
+            // header, so any port written in the URL stays in it. TCP probes use the host alone.
             hostname = portalUrl.Replace("http://", "").Replace("https://","");
             if (hostname.IndexOf("/") > -1) {
                 hostname = hostname.Substring(0, hostname.IndexOf("/"));
@@ -217,10 +217,10 @@ namespace SELVANO.SELVANOSuite.CalleZa {
             String errorMessage = "";
             for (int i = 0; i < retryCount; i++) {
                 try {
-                    // Only WebException is caught here, so other exceptions from the WCF client
-                    // are not turned into a failed test.
+                    // Any exception from the WCF client, such as a communication error, fault or
+                    // timeout, counts as a failed attempt.
                     webServiceSessionId = client.Authenticate(username, password);
-                } catch (WebException e) {
+                } catch (Exception e) {
                     errorMessage = "SELVANO Web Service login test failed. " + e.Message + ".";
                     if (i < retryCount-1) { Thread.Sleep(retryDelay * (i + 1)); }
                     continue;
@@ -237,7 +237,7 @@ namespace SELVANO.SELVANOSuite.CalleZa {
             for (int i = 0; i < retryCount; i++) {
                 try {
                     client.QueryObjects(webServiceSessionId, query, "", "", "name", "");
-                } catch (WebException e) {
+                } catch (Exception e) {
                     // Each failed attempt appends its message, so the final text lists every try's
                     // error in order.
                     errorMessage = errorMessage + " " + e.Message + ".";
@@ -270,7 +270,7 @@ namespace SELVANO.SELVANOSuite.CalleZa {
             for (int i = 0; i < retryCount; i++) {
                 try {
                     // A completed TCP connect is enough. No data is sent or read.
-                    TcpClient testConnection = new TcpClient(hostname, port);
+                    TcpClient testConnection = new TcpClient(new Uri(portalUrl).DnsSafeHost, port);
                     testConnection.Close();
                     testSucceeded = true;
                     break;

@@ -18,12 +18,14 @@ namespace CalleZa.Tests {
         private readonly String maildir = Path.Combine(TempFolder(), "mail");
         private readonly List<Process> processes = new List<Process>();
         public readonly int[] StandInPorts = { ClosedPort(), ClosedPort(), ClosedPort() };
+        /// <summary>The stand-in serves its pages on this port as well as on port 80.</summary>
+        public readonly int PortalPort = ClosedPort();
         public readonly String RowsFile = Path.Combine(TempFolder(), "rows.txt");
         public readonly String ConnectionString;
 
         public Servers() {
             Start("/usr/bin/python3", "-m aiosmtpd -n -l 127.0.0.1:25 -c aiosmtpd.handlers.Mailbox " + maildir, 25);
-            Start("mono", "\"" + Path.Combine(Here, "SelvanoServer.exe") + "\" http://localhost/portal http://localhost/selvanows " + String.Join(" ", StandInPorts), StandInPorts[2]);
+            Start("mono", "\"" + Path.Combine(Here, "SelvanoServer.exe") + "\" http://localhost:" + PortalPort + "/portal http://localhost/selvanows " + String.Join(" ", StandInPorts), StandInPorts[2]);
             int sqlPort = ClosedPort();
             Start("mono", "\"" + Path.Combine(Here, "TdsServer.exe") + "\" " + sqlPort + " \"" + RowsFile + "\"", sqlPort);
             ConnectionString = "Data Source=127.0.0.1," + sqlPort + ";User ID=calleza;Password=calleza";

@@ -24,6 +24,24 @@ namespace CalleZa.Tests {
         }
 
         [Fact]
+        public void PortalUrlWithPortIsProbedOnItsHost() {
+            CalleZaUser user = new CalleZaUser();
+            String portal = "http://localhost:" + servers.PortalPort + "/portal";
+            user.Run("run", Servers.Configuration(servers.StandInSite("Acme", portal, "http://localhost/selvanows")));
+            Assert.Empty(servers.TakeMails());
+            Assert.DoesNotContain(portal, user.Run("status"));
+        }
+
+        [Fact]
+        public void WebServiceFailuresFailTheirSite() {
+            new CalleZaUser().Run("run", Servers.Configuration(servers.StandInSite("Acme", "http://localhost/portal", "http://localhost/selvanows/")
+                + servers.StandInSite("Bravo", "http://127.0.0.1/portal", "http://localhost/selvanows").Replace("</site>", "<qprauthentication>windows</qprauthentication></site>")));
+            String mail = Assert.Single(servers.TakeMails());
+            Assert.Contains("ERROR ON: http://localhost/portal (error: SELVANO Web Service login test failed.", mail);
+            Assert.Contains("ERROR ON: http://127.0.0.1/portal (error: SELVANO Web Service Metrics data access test failed", mail);
+        }
+
+        [Fact]
         public void DisabledPartsAreNotTested() {
             CalleZaUser user = new CalleZaUser();
             user.Run("run", Servers.Configuration(Servers.Site("Acme", "http://localhost/portal", "http://localhost/nowebservice",
