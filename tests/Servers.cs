@@ -32,9 +32,9 @@ namespace CalleZa.Tests {
         }
 
         /// <summary>A site on the SELVANO stand-in, with its server ports.</summary>
-        public String StandInSite(String customer, String portalUrl, String webServiceUrl) {
+        public String StandInSite(String customer, String portalUrl, String webServiceUrl, String values = "") {
             return Site(customer, portalUrl, webServiceUrl, "<foundationserverport>" + StandInPorts[0] + "</foundationserverport><metricsport>"
-                + StandInPorts[1] + "</metricsport><bizarchitectureport>" + StandInPorts[2] + "</bizarchitectureport>");
+                + StandInPorts[1] + "</metricsport><bizarchitectureport>" + StandInPorts[2] + "</bizarchitectureport>" + values);
         }
 
         public void Start(String file, String arguments, int port) {

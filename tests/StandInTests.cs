@@ -35,7 +35,7 @@ namespace CalleZa.Tests {
         [Fact]
         public void WebServiceFailuresFailTheirSite() {
             new CalleZaUser().Run("run", Servers.Configuration(servers.StandInSite("Acme", "http://localhost/portal", "http://localhost/selvanows/")
-                + servers.StandInSite("Bravo", "http://127.0.0.1/portal", "http://localhost/selvanows").Replace("</site>", "<qprauthentication>windows</qprauthentication></site>")));
+                + servers.StandInSite("Bravo", "http://127.0.0.1/portal", "http://localhost/selvanows", "<qprauthentication>windows</qprauthentication>")));
             String mail = Assert.Single(servers.TakeMails());
             Assert.Contains("ERROR ON: http://localhost/portal (error: SELVANO Web Service login test failed.", mail);
             Assert.Contains("ERROR ON: http://127.0.0.1/portal (error: SELVANO Web Service Metrics data access test failed", mail);
