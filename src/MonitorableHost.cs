@@ -46,6 +46,7 @@ namespace SELVANO.SELVANOSuite.CalleZa {
         public String selvanoProductVersion { get; set; }
 
         private static int retryDelay = 5000; //in ms
+        private static readonly Object clientLock = new Object();
         private String webserviceauthentication = "none";
         private String qprauthentication = "prodidedcredentials";
 
@@ -109,7 +110,8 @@ namespace SELVANO.SELVANOSuite.CalleZa {
                 if (!currentRunStatus) { return; }
 
                 // Web service calls only happen after the plain HTTP check above has passed.
-                client = new ServiceClient("WSHttpBinding_IService", webServiceUrl + "/wshttp");
+                // Mono's WCF reads the client's configuration unsafely, so threads create clients one at a time.
+                lock (clientLock) { client = new ServiceClient("WSHttpBinding_IService", webServiceUrl + "/wshttp"); }
                 if (webserviceauthentication != "windows") {
                     ((WSHttpBinding)client.Endpoint.Binding).Security.Mode = SecurityMode.None;
                 } else {
