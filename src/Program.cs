@@ -37,7 +37,7 @@ namespace SELVANO.SELVANOSuite.CalleZa {
             else if (args != null && args.Length == 1 && args[0] == "status") {
                 // The stored list is joined with the "#,#" separator, and here it is shown
                 // comma-separated for reading.
-                Console.WriteLine("Site statuses:\r\n"+CalleZa.Properties.Settings.Default.offSites.Replace("#,#",","));
+                Console.WriteLine("Site statuses:\r\n"+CalleZa.Properties.Settings.Default.offSites.Replace(PROPERTIES_SEPARATOR[0],","));
                 Console.ReadLine();
                 Environment.Exit(0);
             }
